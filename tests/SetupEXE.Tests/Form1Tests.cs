@@ -59,6 +59,7 @@ namespace SetupEXE.Tests
         readonly string scratch = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string package;
         readonly string oldDir = Directory.GetCurrentDirectory();
+        const string Dropped = "sqlcmd -E -S .\\SQLEXPRESS -d HJTJ -Q \"IF OBJECT_ID('BBH') IS NOT NULL DROP TABLE BBH\"";
 
         static Form1Tests()
         {
@@ -114,10 +115,6 @@ namespace SetupEXE.Tests
             return File.Exists(log) ? File.ReadAllLines(log).Select(l => l.TrimEnd()).ToArray() : new string[0];
         }
 
-        string Dropped()
-        {
-            return "sqlcmd -E -S .\\SQLEXPRESS -d HJTJ -Q \"IF OBJECT_ID('BBH') IS NOT NULL DROP TABLE BBH\"";
-        }
 
         [Theory]
         [InlineData("6.3")]
@@ -128,7 +125,7 @@ namespace SetupEXE.Tests
             Assert.Equal("安装成功！", new FormRun().Run());
             Assert.Equal(new[]
             {
-                Dropped(),
+                Dropped,
                 "msiexec /i " + package + @"\CrystalReports10_5\CRRedist2008_x64.msi",
                 "msiexec /i " + package + @"\CrystalReports10_5\CRRedist2008_x64_chs.msi",
                 "\"" + package + @"\DataBase\restore.bat" + "\"",
@@ -144,7 +141,7 @@ namespace SetupEXE.Tests
             Assert.Equal("安装成功！", new FormRun().Run());
             Assert.Equal(new[]
             {
-                Dropped(),
+                Dropped,
                 "dotNetFx35setup.exe",
                 "msiexec /i " + package + @"\CrystalReports10_5\CRRedist2008_x86.msi",
                 "msiexec /i " + package + @"\CrystalReports10_5\CRRedist2008_x86_chs.msi",
@@ -168,7 +165,7 @@ namespace SetupEXE.Tests
             SetHost("6.3", true);
             string bin = Path.Combine(scratch, "bin");
             Directory.CreateDirectory(bin);
-            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\nread -r line\ncase \"$line\" in *restore.bat*) exit 1;; esac\necho \"$line\" >> setup.log\n");
+            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\nread -r line\ncase \"$line\" in *restore.bat*) exit 1;; esac\nprintf '%s\\n' \"$line\" >> setup.log\n");
             System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "cmd.exe")).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", bin + ":" + OldPath);
             Assert.Equal("安装失败：还原数据库失败！", new FormRun().Run());
