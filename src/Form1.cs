@@ -99,9 +99,9 @@ namespace SetupEXE
                 // This runs before any installer. Any exception it throws goes to the catch block
                 // and ends the run as a failure.
                 setupclass.deleteTableBBH();
-                // Installer files are resolved against the current working directory, not against
-                // the base directory checked above.
-                original = Directory.GetCurrentDirectory();
+                // Installer files are resolved against the base directory checked above (the
+                // extraction folder), not against the current working directory.
+                original = path.TrimEnd(Path.DirectorySeparatorChar);
                 original = original.Replace("\\", "\\");
                 string sS = setupclass.getSystem();
                 if (sS == "Windows XP")
@@ -351,6 +351,15 @@ namespace SetupEXE
                             SetProgressBar(2);
                             if (!setupclass.ExistSqlServerService())
                             {
+                                float size = setupclass.GetHardDiskFreeSpace("C");
+                                if (size < 2.0)
+                                {
+                                    MessageBox.Show("当前电脑C:剩余空间小于2G，无法安装！", "警告", MessageBoxButtons.OK);
+                                    strMsg = "安装失败：当前电脑C:剩余空间小于2G，无法安装！";
+                                    SetProgressBar(100);
+                                    SetBtnClose(true);
+                                    return;
+                                }
                                 setupclass.InstallSQL();
                             }
 

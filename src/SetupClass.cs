@@ -102,11 +102,11 @@ namespace SetupEXE
         }
 
         /// <summary>
-        /// 无人值守安装SQL Server 2008 R2 Express，实例名SQLEXPRESS
+        /// 从安装包（程序根目录）无人值守安装SQL Server 2008 R2 Express，实例名SQLEXPRESS
         /// </summary>
         public void InstallSQL()
         {
-            InstallEXE(Directory.GetCurrentDirectory() + @"\SqlExpress\SQLEXPR_CHS_2008R2.exe", "/QS /ACTION=Install /FEATURES=SQL /INSTANCENAME=SQLEXPRESS /SQLSYSADMINACCOUNTS=\"BUILTIN\\ADMINISTRATORS\" /IACCEPTSQLSERVERLICENSETERMS");
+            InstallEXE(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SqlExpress\SQLEXPR_CHS_2008R2.exe"), "/QS /ACTION=Install /FEATURES=SQL /INSTANCENAME=SQLEXPRESS /SQLSYSADMINACCOUNTS=\"BUILTIN\\ADMINISTRATORS\" /IACCEPTSQLSERVERLICENSETERMS");
         }
 
         /// <summary>

@@ -10,8 +10,8 @@ namespace SetupEXE.Tests
 {
     /// <summary>
     /// Shows Form1 as the program does, closes each message box as a user would, and returns
-    /// lblMSG once Close is enabled. It is a MarshalByRefObject so that the Temp case can run it
-    /// in another AppDomain.
+    /// lblMSG once Close is enabled. It is a MarshalByRefObject so that each case can run it in an
+    /// AppDomain based at the program's folder.
     /// </summary>
     public class FormRun : MarshalByRefObject
     {
@@ -49,8 +49,9 @@ namespace SetupEXE.Tests
     }
 
     /// <summary>
-    /// Each case runs in a scratch copy of stubs/package as the current folder, with stubs/ first
-    /// on PATH and the registry keys it needs. The cases share these, so they run one by one.
+    /// Each case runs the program from a scratch copy of stubs/package, which is also the current
+    /// folder, with stubs/ first on PATH and the registry keys it needs. The cases share these, so
+    /// they run one by one.
     /// </summary>
     public class Form1Tests : IDisposable
     {
@@ -59,6 +60,7 @@ namespace SetupEXE.Tests
         readonly string scratch = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string package;
         readonly string oldDir = Directory.GetCurrentDirectory();
+        AppDomain domain;
         const string Dropped = "sqlcmd -E -S .\\SQLEXPRESS -d HJTJ -Q \"IF OBJECT_ID('BBH') IS NOT NULL DROP TABLE BBH\"";
 
         static Form1Tests()
@@ -79,6 +81,10 @@ namespace SetupEXE.Tests
 
         public void Dispose()
         {
+            if (domain != null)
+            {
+                AppDomain.Unload(domain);
+            }
             Directory.SetCurrentDirectory(oldDir);
             Environment.SetEnvironmentVariable("PATH", OldPath);
             Directory.Delete(scratch, true);
@@ -97,11 +103,25 @@ namespace SetupEXE.Tests
             }
         }
 
+        /// <summary>
+        /// Copies the program into folder and starts a FormRun in an AppDomain based there, as
+        /// SetupEXE.exe is started from its folder.
+        /// </summary>
+        FormRun Start(string folder)
+        {
+            Copy(AppDomain.CurrentDomain.BaseDirectory, folder);
+            AppDomainSetup setup = new AppDomainSetup();
+            setup.ApplicationBase = folder;
+            domain = AppDomain.CreateDomain("SetupEXE", null, setup);
+            return (FormRun)domain.CreateInstanceAndUnwrap(typeof(FormRun).Assembly.FullName, typeof(FormRun).FullName);
+        }
+
         static void SetHost(string version, bool sqlService)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
             {
                 key.SetValue("CurrentVersion", version);
+                key.Flush();
             }
             if (sqlService)
             {
@@ -122,7 +142,7 @@ namespace SetupEXE.Tests
         public void Windows7AndLaterInstallsX64PackagesAndRestores(string version)
         {
             SetHost(version, true);
-            Assert.Equal("安装成功！", new FormRun().Run());
+            Assert.Equal("安装成功！", Start(package).Run());
             Assert.Equal(new[]
             {
                 Dropped,
@@ -138,7 +158,7 @@ namespace SetupEXE.Tests
         public void WindowsXPInstallsDotNetAndX86Packages()
         {
             SetHost("5.1", true);
-            Assert.Equal("安装成功！", new FormRun().Run());
+            Assert.Equal("安装成功！", Start(package).Run());
             Assert.Equal(new[]
             {
                 Dropped,
@@ -155,7 +175,7 @@ namespace SetupEXE.Tests
         {
             SetHost("6.3", true);
             File.Delete(Path.Combine(package, "DataBase/HJTJ.bak"));
-            Assert.Equal("安装失败：还原数据库失败！", new FormRun().Run());
+            Assert.Equal("安装失败：还原数据库失败！", Start(package).Run());
             Assert.DoesNotContain(Log(), l => l.Contains("SetupHJ.msi"));
         }
 
@@ -165,10 +185,10 @@ namespace SetupEXE.Tests
             SetHost("6.3", true);
             string bin = Path.Combine(scratch, "bin");
             Directory.CreateDirectory(bin);
-            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\nread -r line\ncase \"$line\" in *restore.bat*) exit 1;; esac\nprintf '%s\\n' \"$line\" >> setup.log\n");
+            File.WriteAllText(Path.Combine(bin, "cmd.exe"), "#!/bin/sh\nread -r line\nread -r exit\ncase \"$line\" in *restore.bat*) exit 1;; esac\nprintf '%s\\n' \"$line\" >> setup.log\n");
             System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "cmd.exe")).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", bin + ":" + OldPath);
-            Assert.Equal("安装失败：还原数据库失败！", new FormRun().Run());
+            Assert.Equal("安装失败：还原数据库失败！", Start(package).Run());
             Assert.DoesNotContain(Log(), l => l.Contains("SetupHJ.msi"));
         }
 
@@ -176,7 +196,7 @@ namespace SetupEXE.Tests
         public void NoSqlServiceAndNoDriveCStopsWithWarning()
         {
             SetHost("6.3", false);
-            FormRun run = new FormRun();
+            FormRun run = Start(package);
             Assert.Equal("安装失败：当前电脑C:剩余空间小于2G，无法安装！", run.Run());
             Assert.Equal("警告;", run.Boxes);
             Assert.Empty(Log());
@@ -189,8 +209,9 @@ namespace SetupEXE.Tests
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{HJTJ}"))
             {
                 key.SetValue("DisplayName", "“十三五”环境统计业务系统");
+                key.Flush();
             }
-            FormRun run = new FormRun();
+            FormRun run = Start(package);
             Assert.Equal("安装成功！", run.Run());
             Assert.Equal("警告;", run.Boxes);
         }
@@ -198,20 +219,7 @@ namespace SetupEXE.Tests
         [Fact]
         public void RunFromTempFolderStops()
         {
-            string bin = Path.Combine(scratch, "Temp", "bin");
-            Copy(AppDomain.CurrentDomain.BaseDirectory, bin);
-            AppDomainSetup setup = new AppDomainSetup();
-            setup.ApplicationBase = bin;
-            AppDomain domain = AppDomain.CreateDomain("Temp", null, setup);
-            try
-            {
-                FormRun run = (FormRun)domain.CreateInstanceAndUnwrap(typeof(FormRun).Assembly.FullName, typeof(FormRun).FullName);
-                Assert.Equal("安装失败！", run.Run());
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            Assert.Equal("安装失败！", Start(Path.Combine(scratch, "Temp", "bin")).Run());
             Assert.Empty(Log());
         }
 
@@ -220,13 +228,14 @@ namespace SetupEXE.Tests
         {
             SetHost("6.3", true);
             Environment.SetEnvironmentVariable("PATH", OldPath);
-            Assert.StartsWith("安装失败：", new FormRun().Run());
+            Assert.StartsWith("安装失败：", Start(package).Run());
         }
 
         [Fact]
         public void InstallSQLRunsUnattended()
         {
-            new SetupClass().InstallSQL();
+            Start(package);
+            domain.DoCallBack(() => new SetupClass().InstallSQL());
             Assert.Equal(new[] { @"SQLEXPR_CHS_2008R2.exe /QS /ACTION=Install /FEATURES=SQL /INSTANCENAME=SQLEXPRESS /SQLSYSADMINACCOUNTS=BUILTIN\ADMINISTRATORS /IACCEPTSQLSERVERLICENSETERMS" }, Log());
         }
     }
