@@ -102,7 +102,6 @@ namespace SetupEXE
                 // Installer files are resolved against the base directory checked above (the
                 // extraction folder), not against the current working directory.
                 original = path.TrimEnd(Path.DirectorySeparatorChar);
-                original = original.Replace("\\", "\\");
                 string sS = setupclass.getSystem();
                 if (sS == "Windows XP")
                 {
