@@ -442,7 +442,7 @@ namespace SetupEXE
             {
                 // Progress values passed in are 0 to 100, which matches the default range of a
                 // ProgressBar. Values outside the Minimum/Maximum range throw.
-                progressBar1.Value = Convert.ToInt32(ipos);
+                progressBar1.Value = ipos;
                 lblMSG.Text = strMsg;
             }
         }
