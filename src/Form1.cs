@@ -102,8 +102,8 @@ namespace SetupEXE
                 // Installer files are resolved against the base directory checked above (the
                 // extraction folder), not against the current working directory.
                 original = path.TrimEnd(Path.DirectorySeparatorChar);
-                string sS = setupclass.getSystem();
-                if (sS == "Windows XP")
+                string strSystem = setupclass.getSystem();
+                if (strSystem == "Windows XP")
                 {
                     strMsg = "正在安装 .net framework 3.5...";
                     SetProgressBar(10);
@@ -170,7 +170,7 @@ namespace SetupEXE
                         setupclass.InstallMSI("msiexec /i " + strExe);
                     }
                 }
-                else if (sS == "Windows 7")
+                else if (strSystem == "Windows 7")
                 {
                     if (setupclass.IsAdministrator())
                     {
@@ -288,7 +288,7 @@ namespace SetupEXE
 
                     }
                 }
-                else if (sS == "Windows 8及以上版本")
+                else if (strSystem == "Windows 8及以上版本")
                 {
                     if (setupclass.IsAdministrator())
                     {
