@@ -24,7 +24,7 @@ namespace SetupEXE
         /// </summary>
         private delegate void SetPos(int ipos);
         private delegate void SetMsgBox(string msg);
-        private delegate void SetBtnEnale(bool flag);
+        private delegate void SetBtnEnable(bool flag);
        SetupClass setupclass = new SetupClass();
         public Form1()
         {
@@ -53,7 +53,7 @@ namespace SetupEXE
         {
             if (this.InvokeRequired)
             {
-                SetBtnEnale d = new SetBtnEnale(SetBtnClose);
+                SetBtnEnable d = new SetBtnEnable(SetBtnClose);
                 // The call is marshalled to the UI thread because enabling a control from the
                 // worker thread would throw a cross-thread exception.
                 this.Invoke(d, new object[] { flag });
